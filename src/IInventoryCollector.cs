@@ -1,0 +1,15 @@
+namespace VelroNo.Agent;
+
+using System;
+using VelroNo.Contracts;
+
+/// <summary>
+/// Collects an inventory snapshot of this device.
+/// </summary>
+internal interface IInventoryCollector
+{
+    /// <summary>
+    /// Gathers a point-in-time inventory report.
+    /// </summary>
+    InventoryReport Collect(Guid deviceId, int intervalMinutes);
+}
