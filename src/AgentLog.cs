@@ -33,6 +33,30 @@ internal sealed partial class AgentLog
     public void Error(string message, int eventId = 3000)
         => Write("ERROR", message, EventLogEntryType.Error, eventId);
 
+    private void Write(string level, string message, EventLogEntryType type, int eventId)
+    {
+        string text = Sanitize(message);
+        string line = $"{DateTimeOffset.UtcNow:yyyy-MM-ddTHH:mm:ss.fffZ} {level} {eventId} {text}{Environment.NewLine}";
+        lock (gate)
+        {
+            paths.EnsureDirectories();
+            // A file that this line would take past the cap moves aside, replacing the older copy.
+            FileInfo file = new(paths.LogFile);
+            if (file.Exists && file.Length + System.Text.Encoding.UTF8.GetByteCount(line) > MaximumBytes)
+                File.Move(paths.LogFile, paths.LogFile + ".1", overwrite: true);
+            File.AppendAllText(paths.LogFile, line);
+        }
+
+        try
+        {
+            EventLog.WriteEntry(EventSource, text, type, eventId);
+        }
+        catch
+        {
+            // No Event Log here, or no right to its source: the local file still holds the entry.
+        }
+    }
+
     /// <summary>
     /// Turns NUL, CR and LF into spaces so each message stays on one log line, then puts a space
     /// after any percent sign that is followed by digits. For example, "disk %1 full" becomes "disk

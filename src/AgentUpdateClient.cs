@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
+using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
 
@@ -96,6 +97,47 @@ internal sealed partial class AgentUpdateClient
         AgentUpdateRelease release = ValidateRelease(envelope.Data.Release);
         return new(true, envelope.Data.Reason, envelope.Data.RolloutRing,
             release, envelope.Meta.CheckAfterSeconds);
+    }
+
+    /// <summary>
+    /// The signature covers only the canonical manifest, so each value that the download is
+    /// checked against must be the one the manifest states.
+    /// </summary>
+    static AgentUpdateRelease ValidateRelease(UpdateReleaseDocument release)
+    {
+        if (release.ReleaseId == Guid.Empty || release.SizeBytes <= 0 ||
+            !VersionPattern().IsMatch(release.Version ?? "") || !HashPattern().IsMatch(release.Sha256 ?? "") ||
+            new[] { release.Platform, release.Architecture, release.Channel, release.SignatureKeyId, release.Signature, release.CanonicalManifest }
+                .Any(string.IsNullOrWhiteSpace))
+            throw new AgentUpdateResponseException("VelroNo returned an invalid update release document.");
+        if (!Uri.TryCreate(release.PackageUrl, UriKind.Absolute, out Uri? packageUri) || !AgentSettings.IsAllowedUri(packageUri))
+            throw new AgentUpdateResponseException("VelroNo returned an invalid update package URL.");
+        try
+        {
+            using var manifest = JsonDocument.Parse(release.CanonicalManifest);
+            JsonElement root = manifest.RootElement;
+            Dictionary<string, string?> expected = new(StringComparer.Ordinal)
+            {
+                ["version"] = release.Version, ["platform"] = release.Platform, ["architecture"] = release.Architecture,
+                ["channel"] = release.Channel, ["package_url"] = release.PackageUrl, ["sha256"] = release.Sha256,
+            };
+            bool matches = root.ValueKind == JsonValueKind.Object
+                && root.TryGetProperty("release_id", out JsonElement releaseId) && releaseId.ValueKind == JsonValueKind.String
+                && Guid.TryParse(releaseId.GetString(), out Guid signedId) && signedId == release.ReleaseId
+                && root.TryGetProperty("size_bytes", out JsonElement size) && size.ValueKind == JsonValueKind.Number
+                && size.TryGetInt64(out long signedSize) && signedSize == release.SizeBytes
+                && expected.All(pair => root.TryGetProperty(pair.Key, out JsonElement value)
+                    && value.ValueKind == JsonValueKind.String && value.GetString() == pair.Value);
+            if (!matches)
+                throw new AgentUpdateResponseException("The update release manifest does not match the release document.");
+        }
+        catch (JsonException)
+        {
+            throw new AgentUpdateResponseException("The update release manifest is not valid JSON.");
+        }
+
+        return new AgentUpdateRelease(release.ReleaseId, release.Version!, release.Platform, release.Architecture, release.Channel,
+            packageUri, release.Sha256!, release.SizeBytes, release.CanonicalManifest, release.SignatureKeyId, release.Signature);
     }
 
     [GeneratedRegex("^[0-9]+(?:\\.[0-9]+){1,3}(?:[-+][0-9A-Za-z.-]+)?$", RegexOptions.CultureInvariant)]

@@ -1,7 +1,6 @@
 namespace VelroNo.Agent;
 
 using System;
-using VelroNo.Contracts;
 
 /// <summary>
 /// Collects an inventory snapshot of this device.

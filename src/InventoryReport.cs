@@ -26,3 +26,34 @@ internal sealed record InventoryReport(
 internal sealed record AgentDescription(
     [property: JsonPropertyName("version")] string Version,
     [property: JsonPropertyName("interval_minutes")] int IntervalMinutes);
+
+internal sealed record DeviceDescription(
+    [property: JsonPropertyName("hostname")] string Hostname,
+    [property: JsonPropertyName("device_type")] string? DeviceType,
+    [property: JsonPropertyName("serial_number")] string? SerialNumber,
+    [property: JsonPropertyName("manufacturer")] string? Manufacturer,
+    [property: JsonPropertyName("model")] string? Model);
+
+internal sealed record OperatingSystemDescription(
+    [property: JsonPropertyName("name")] string Name,
+    [property: JsonPropertyName("version")] string? Version,
+    [property: JsonPropertyName("build_number")] string? BuildNumber,
+    [property: JsonPropertyName("architecture")] string? Architecture);
+
+internal sealed record HardwareDescription(
+    [property: JsonPropertyName("hardware_uuid")] Guid? HardwareUuid,
+    [property: JsonPropertyName("serial_number")] string? SerialNumber,
+    [property: JsonPropertyName("processor")] string? Processor,
+    [property: JsonPropertyName("memory_bytes")] long? MemoryBytes);
+
+internal sealed record NetworkInterfaceDescription(
+    [property: JsonPropertyName("name")] string Name,
+    [property: JsonPropertyName("mac_address")] string? MacAddress,
+    [property: JsonPropertyName("ip_addresses")] IReadOnlyList<string> IpAddresses);
+
+internal sealed record SoftwareDescription(
+    [property: JsonPropertyName("name")] string Name,
+    [property: JsonPropertyName("version")] string? Version,
+    [property: JsonPropertyName("publisher")] string? Publisher,
+    [property: JsonPropertyName("architecture")] string? Architecture,
+    [property: JsonPropertyName("installed_on")] string? InstalledOn);
