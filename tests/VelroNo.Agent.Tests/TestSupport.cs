@@ -54,7 +54,7 @@ internal static class AgentProcess
     }
 }
 
-internal sealed record PeerRequest(string Method, Uri Url, string? Authorization, string Body);
+internal sealed record PeerRequest(Uri Url, string? Authorization, string Body);
 
 /// <summary>An HTTP peer on loopback that records each request and answers through a handler.</summary>
 internal sealed class LoopbackPeer : IDisposable
@@ -110,7 +110,7 @@ internal sealed class LoopbackPeer : IDisposable
             try { context = await _listener.GetContextAsync(); }
             catch (Exception) { return; }
             using StreamReader reader = new(context.Request.InputStream);
-            PeerRequest request = new(context.Request.HttpMethod, context.Request.Url!, context.Request.Headers["Authorization"], await reader.ReadToEndAsync());
+            PeerRequest request = new(context.Request.Url!, context.Request.Headers["Authorization"], await reader.ReadToEndAsync());
             lock (Requests) Requests.Add(request);
             (int status, string body) = _handler(request);
             byte[] bytes = Encoding.UTF8.GetBytes(body);
