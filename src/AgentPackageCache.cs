@@ -38,22 +38,25 @@ internal sealed class AgentPackageCache
         string temporary = target + "." + Guid.NewGuid().ToString("N") + ".partial";
         try
         {
+            // The body is hashed as it is written, so the package is not read back to check it.
+            using IncrementalHash hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
+            long total = 0;
             await using (Stream body = await response.Content.ReadAsStreamAsync(cancellationToken))
             await using (FileStream file = File.Create(temporary))
             {
                 byte[] buffer = new byte[81920];
-                long total = 0;
                 int read;
                 while ((read = await body.ReadAsync(buffer, cancellationToken)) > 0)
                 {
                     total += read;
                     if (total > release.SizeBytes)
                         throw new AgentPackageValidationException("The update package is larger than its signed size.");
+                    hash.AppendData(buffer, 0, read);
                     await file.WriteAsync(buffer.AsMemory(0, read), cancellationToken);
                 }
             }
 
-            if (!await MatchesAsync(temporary, release, cancellationToken))
+            if (total != release.SizeBytes || Convert.ToHexStringLower(hash.GetHashAndReset()) != release.Sha256)
                 throw new AgentPackageValidationException("The update package does not match its signed size and SHA-256.");
             File.Move(temporary, target, overwrite: true);
             return new AgentPackageCacheResult(true);
