@@ -67,13 +67,14 @@ internal sealed class WindowsInventoryCollector : IInventoryCollector
 
     /// <summary>
     /// The order of checks matters. "ARM64" also contains "ARM" and "64", and "64" is tested before
-    /// "32" and "86". So "64-bit" gives x64, "32-bit" gives x86, and anything unmatched gives null.
+    /// "32" and "86". So "64-bit" gives x64, "32-bit" gives x86, an ARM text with "64" anywhere in
+    /// it (such as "ARM 64-bit Processor") gives arm64, and anything unmatched gives null.
     /// </summary>
     internal static string? MapArchitecture(string? value)
     {
         if (value is null) return null;
         if (value.Contains("ARM64", StringComparison.OrdinalIgnoreCase)) return "arm64";
-        if (value.Contains("ARM", StringComparison.OrdinalIgnoreCase)) return "arm";
+        if (value.Contains("ARM", StringComparison.OrdinalIgnoreCase)) return value.Contains("64", StringComparison.Ordinal) ? "arm64" : "arm";
         if (value.Contains("64", StringComparison.OrdinalIgnoreCase)) return "x64";
         if (value.Contains("32", StringComparison.OrdinalIgnoreCase) || value.Contains("86", StringComparison.OrdinalIgnoreCase)) return "x86";
         return null;

@@ -14,6 +14,8 @@ internal static class WindowsUpdateComplianceCollector
         dynamic? session = null;
         dynamic? searcher = null;
         dynamic? result = null;
+        dynamic? collection = null;
+        dynamic? update = null;
         try
         {
             var sessionType = Type.GetTypeFromProgID("Microsoft.Update.Session");
@@ -30,13 +32,14 @@ internal static class WindowsUpdateComplianceCollector
             // Searches only locally cached update data, with no network access.
             searcher.Online = false;
             result = searcher.Search("IsInstalled=0 and IsHidden=0 and Type='Software'");
-            int count = (int)result.Updates.Count;
+            collection = result.Updates;
+            int count = (int)collection.Count;
             var updates = new List<MissingUpdateDescription>();
             var securityCount = 0;
             var criticalCount = 0;
             for (var index = 0; index < count; index++)
             {
-                dynamic update = result.Updates.Item(index);
+                update = collection.Item(index);
                 var severity = NormalizeSeverity(Convert.ToString(update.MsrcSeverity, CultureInfo.InvariantCulture));
                 // Any recognised MSRC severity, low included, counts as a security update.
                 if (severity != "unspecified") securityCount++;
@@ -44,17 +47,24 @@ internal static class WindowsUpdateComplianceCollector
                 if (severity is "critical" or "important") criticalCount++;
                 // Once the detail list holds MaximumUpdates entries, later updates are still
                 // counted in the totals but get no entry, so count can exceed updates.Count.
-                if (updates.Count >= MaximumUpdates) continue;
+                if (updates.Count >= MaximumUpdates)
+                {
+                    Marshal.FinalReleaseComObject(update);
+                    update = null;
+                    continue;
+                }
+                dynamic articles = update.KBArticleIDs;
                 var articleIds = new List<string>();
                 // At most 20 article IDs are kept; empty ones still use up this limit and are
                 // dropped only when the entry is built.
                 for (var article = 0;
-                     article < (int)update.KBArticleIDs.Count
+                     article < (int)articles.Count
                      && articleIds.Count < 20;
                      article++)
                 {
-                    articleIds.Add(Convert.ToString(update.KBArticleIDs.Item(article), CultureInfo.InvariantCulture) ?? "");
+                    articleIds.Add(Convert.ToString(articles.Item(article), CultureInfo.InvariantCulture) ?? "");
                 }
+                Marshal.FinalReleaseComObject(articles);
                 var updateId = Convert.ToString(update.Identity.UpdateID, CultureInfo.InvariantCulture) ?? Guid.Empty.ToString();
                 var title = Clean(Convert.ToString(update.Title, CultureInfo.InvariantCulture)) ?? "Windows update";
                 updates.Add(new MissingUpdateDescription(
@@ -65,16 +75,18 @@ internal static class WindowsUpdateComplianceCollector
                     (bool)update.RebootRequired
                 ));
                 Marshal.FinalReleaseComObject(update);
+                update = null;
             }
             return new UpdateComplianceDescription(lastScan, count, securityCount, criticalCount, updates);
         }
         catch
         {
-            return lastScan is null ? null : new UpdateComplianceDescription(lastScan, 0, 0, 0, []);
+            // A failed scan is not reported, so it can't pass for a machine with nothing missing.
+            return null;
         }
         finally
         {
-            foreach (object? value in new object?[] { result, searcher, session })
+            foreach (object? value in new object?[] { update, collection, result, searcher, session })
             {
                 if (value is not null && Marshal.IsComObject(value))
                 {

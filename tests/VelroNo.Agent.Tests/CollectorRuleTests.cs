@@ -28,6 +28,7 @@ public sealed class CollectorRuleTests
     [Theory]
     [InlineData("64-bit", "x64")]
     [InlineData("ARM64", "arm64")]
+    [InlineData("ARM 64-bit Processor", "arm64")]
     [InlineData("32-bit", "x86")]
     [InlineData("Itanium", null)]
     public void TheOperatingSystemArchitectureIsMapped(string reported, string? expected)
