@@ -74,7 +74,7 @@ internal sealed class WindowsInventoryCollector : IInventoryCollector
     {
         if (value is null) return null;
         if (value.Contains("ARM64", StringComparison.OrdinalIgnoreCase)) return "arm64";
-        if (value.Contains("ARM", StringComparison.OrdinalIgnoreCase)) return value.Contains("64", StringComparison.Ordinal) ? "arm64" : "arm";
+        if (value.Contains("ARM", StringComparison.OrdinalIgnoreCase)) return value.Contains("64", StringComparison.OrdinalIgnoreCase) ? "arm64" : "arm";
         if (value.Contains("64", StringComparison.OrdinalIgnoreCase)) return "x64";
         if (value.Contains("32", StringComparison.OrdinalIgnoreCase) || value.Contains("86", StringComparison.OrdinalIgnoreCase)) return "x86";
         return null;
